@@ -57,10 +57,11 @@ public static class FakeSafeLoadPatches
         }
 
         var changeAbilities = Bwf.M(typeof(SteamManager), "ChangePlayerAbilites");
-        // Only slots 1-4 read abilities from the packet. Extras got theirs in ApplyExtraAbilities
-        // before this ran.
+        // Only slots 1-4 that are not extras read abilities from the packet. Extras, slots 2-4 of
+        // the test match included, got theirs in ApplyExtraAbilities before this ran.
         for (int k = 0; k < players.Count; k++)
         {
+            if (Bwf.Extras.ContainsKey(players[k].Id)) continue;
             switch (players[k].Id)
             {
                 case 1: changeAbilities.Invoke(null, new object[] { players[k], srp.p1_ability1, srp.p1_ability2, srp.p1_ability3, srp.nrOfAbilites, sm.abilityIcons }); break;

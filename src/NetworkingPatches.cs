@@ -210,6 +210,45 @@ public static class NetworkingPatches
     [HarmonyPatch(typeof(SteamManager), "HostNextLevel")]
     private static class HostNextLevel_Patch
     {
+        /// <summary>
+        /// Replaces HostNextLevel (returns false): the request carries every player, slots 5+ in
+        /// the extras record. The solo test match keeps its staged roster and sends nothing.
+        /// </summary>
+        private static bool Prefix(SteamManager __instance)
+        {
+            var sp = SteamManager.startParameters;
+            var self = PlayerHandler.Get().PlayerList().FirstOrDefault(p => p.IsLocalPlayer);
+            if (self != null && self.Abilities.Count > 0) SetLocalAbilities(ref sp, 1, self, __instance.abilityIcons);
+            if (Bwf.FakeTestMode) {
+                SteamManager.startParameters = sp;
+                SteamManager.ForceLoadNextLevel();
+                return false;
+            }
+
+            var conns = __instance.connectedPlayers;
+            sp.p1_id = Steamworks.SteamClient.SteamId.Value;
+            for (int i = 0; i < conns.Count && i < 3; i++) {
+                SetConnectionSlots(ref sp, i, conns[i]);
+                SetRemoteAbilities(ref sp, i + 2, conns[i]);
+            }
+            sp.nrOfPlayers = (byte)(conns.Count + 1);
+            SteamManager.startParameters = sp;
+            Bwf.ResetExtras();
+            foreach (var extra in ExtrasFromConnectedPlayers())
+                Bwf.Extras[extra.Slot] = extra;
+
+            var packet = BuildStartPacket(__instance);
+            foreach (var conn in conns)
+                conn.SendMessage(packet);
+            Bwf.Info($"sent start request: {sp.nrOfPlayers} players, {packet.Length} bytes");
+            if (self != null) ApplyRemoteAbilitiesOnHost(sp, self);
+            if (GameSession.inMenus)
+                CharacterSelectHandler_online.ForceStartGame((PlayerColors)null);
+            else
+                SteamManager.ForceLoadNextLevel();
+            return false;
+        }
+
         private static void ApplyRemoteAbilitiesOnHost(StartRequestPacket sp, Player hostPlayer)
         {
             // Player ids above 4 are skipped. A first ability of 0 is treated as "no abilities

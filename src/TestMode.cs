@@ -3,7 +3,6 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using Steamworks;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
