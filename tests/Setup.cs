@@ -47,6 +47,10 @@ public abstract class PluginTest
         return Log.ToString().Substring(start);
     }
 
+    protected static int Count(string text, string part) => text.Split(part).Length - 1;
+
+    protected static string Toast => Find<GameObject>("BWF_ToastCanvas").activeSelf ? Find<UnityEngine.UI.Text>("BWF_Label_toast").text : null;
+
     protected static Lobby NewLobby(int size) => SteamMatchmaking.CreateLobbyAsync(size).Result.Value;
 
     protected static SteamConnection Conn(ulong id, byte seed = 0) => new SteamConnection
