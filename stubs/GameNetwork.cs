@@ -340,7 +340,8 @@ public class Host : MonoBehaviour
         clients = new List<Client>();
     }
 
-    public void ReadPacket(byte[] bytes, int size) => clients.Find(c => c.PlayerId == bytes[0])?.Receive(bytes, size);
+    // Trusts its peers: the packet's first byte must be a client's player id.
+    public void ReadPacket(byte[] bytes, int size) => clients.Find(c => c.PlayerId == bytes[0]).Receive(bytes, size);
 
     // The local player's input for the next tick, sent to every client.
     public void SendInput(InputPacket packet)

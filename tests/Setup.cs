@@ -36,6 +36,7 @@ public abstract class PluginTest
         Bwf.MaxPlayersConfig.Value = 8;
         Sm.connectedPlayers.Clear();
         Sm.currentLobby = default;
+        SteamManager.networkClientHandle = null;
         Bwf.ResetMatchState();
         GameSessionHandler.LeaveGame(false, false);
     }
