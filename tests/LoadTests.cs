@@ -26,6 +26,7 @@ public class LoadTests : PluginTest
 
         Bwf.MaxPlayersConfig.Value = 6;
         Assert.Contains("MaxPlayers = 6", File.ReadAllText(Program.ConfigPath));
+        new Harmony("restart").UnpatchAll("com.garnemex.boplwithfriends"); // the game restarts
         var again = Logged(() => new GameObject("BepInEx_Manager").AddComponent<Plugin>());
         Assert.Contains("loaded (MaxPlayers=6)", again);
     }
