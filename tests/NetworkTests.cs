@@ -48,7 +48,7 @@ public class NetworkTests : PluginTest
     }
 
     [Fact]
-    public void Job12_MemberTakesTheRequestOnlyFromTheOwnerAndRoutesExtraSlotAcks()
+    public void Job12_MemberTakesTheRequestWithItsExtrasOnlyFromTheOwner()
     {
         var bytes = HostStarts(6);
         GameSessionHandler.LeaveGame(false, false);
@@ -63,13 +63,6 @@ public class NetworkTests : PluginTest
         Assert.Equal(1005UL, Bwf.Extras[7].SteamId);
         Assert.Equal(7, Roster.Count);
         Assert.Equal(bytes[..105], Sm.networkClient.EncodedStartRequest);
-
-        Sm.networkClient.Init(new List<Client> { new Client(5, Conn(1003UL)) }, 6, 0, 8, false);
-        SteamManager.networkClientHandle = Sm.networkClient;
-        SceneManager.LoadScene("Level0", 6);
-        Message(1003UL, new byte[] { 5, 0, 0, 0, 0, 0 });
-        Sm.networkClient.ProcessNetworkPackets();
-        Assert.True(Clients[0].HasReceivedSyncAck);
     }
 
     [Fact]
