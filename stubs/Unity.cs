@@ -222,8 +222,8 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum TextAnchor { MiddleLeft, MiddleCenter }
 
     public class Canvas : Behaviour
     {
@@ -242,7 +242,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
     public struct Vector3
@@ -281,8 +280,6 @@ namespace UnityEngine
             }
             return new Color(Channel(5), Channel(3), Channel(1));
         }
-
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public static class Mathf
@@ -351,7 +348,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution;
         public float matchWidthOrHeight;
