@@ -27,6 +27,26 @@ public static class FakeSafeLoadPatches
         }
     }
 
+    // The game builds the roster from the 4-slot packet; the extras' ids, colours and teams come
+    // from Extras, with the same slot rule as ApplyExtraAbilities. An extra holding the user's id
+    // is the local player.
+    [HarmonyPatch(typeof(CharacterSelectHandler_online), "ForceStartGame")]
+    private static class ForceStartGame_Extras_Patch
+    {
+        private static void Postfix()
+        {
+            foreach (Player pl in PlayerHandler.Get().PlayerList())
+            {
+                if (pl.Id <= 4 && !Bwf.FakeTestMode) continue;
+                if (!Bwf.Extras.TryGetValue(pl.Id, out Bwf.ExtraPlayer e)) continue;
+                pl.steamId = e.SteamId;
+                pl.Color = e.Color;
+                pl.Team = e.Team;
+                pl.IsLocalPlayer = e.SteamId == Steamworks.SteamClient.SteamId.Value;
+            }
+        }
+    }
+
     private static void ForceLoadNextLevel_Real()
     {
         // Copy of the vanilla level load for test mode: the fake players are never in the transport roster,

@@ -227,6 +227,7 @@ public static class NetworkingPatches
 
             var conns = __instance.connectedPlayers;
             sp.p1_id = Steamworks.SteamClient.SteamId.Value;
+            sp.nrOfAbilites = (byte)Settings.Get().NumberOfAbilities;
             for (int i = 0; i < conns.Count && i < 3; i++) {
                 SetConnectionSlots(ref sp, i, conns[i]);
                 SetRemoteAbilities(ref sp, i + 2, conns[i]);

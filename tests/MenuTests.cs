@@ -86,8 +86,7 @@ public class MenuTests : PluginTest
         Program.Press(Keyboard.current.f8Key);
         Assert.True(Bwf.FakeTestMode);
         Assert.Equal(8, Roster.Count);
-        Assert.Equal(Enumerable.Range(2, 7).Select(s => 240UL + (ulong)s), Bwf.Extras.Values.OrderBy(e => e.Slot).Select(e => e.SteamId));
-        Assert.Equal((7, 7, 1), (Bwf.Extras[8].Color, Bwf.Extras[8].Team, Bwf.Extras[8].Ab1));
+        Assert.All(Roster.Skip(1), p => Assert.Equal((240UL + (ulong)p.Id, p.Id - 1, p.Id - 1), (p.steamId, p.Color, p.Team)));
         var init = (PlayerInit)Bwf.Get(typeof(CharacterSelectHandler_online), "localPlayerInit");
         Assert.Same(Keyboard.current, init.inputDevice);
 

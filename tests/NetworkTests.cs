@@ -11,11 +11,12 @@ public class NetworkTests : PluginTest
 {
     private static List<Player> Roster => PlayerHandler.Get().PlayerList();
 
-    // The lobby owner with the given number of connections starts the match from character select.
+    // The lobby owner with the given number of connections (colours and teams 1, 2, ...) starts the
+    // match from character select.
     private static byte[] HostStarts(int connections)
     {
         Sm.currentLobby = NewLobby(4);
-        for (int i = 0; i < connections; i++) Sm.connectedPlayers.Add(Conn(1000UL + (ulong)i, (byte)i));
+        for (int i = 0; i < connections; i++) Sm.connectedPlayers.Add(Conn(1000UL + (ulong)i, (byte)(i + 1)));
         Sm.HostNextLevel();
         var sent = Sm.connectedPlayers.Select(c => Assert.Single(c.sentMessages)).ToList();
         Assert.All(sent, b => Assert.Equal(sent[0], b));
@@ -31,20 +32,26 @@ public class NetworkTests : PluginTest
     private static List<Client> Clients => (List<Client>)Bwf.Get(SteamManager.networkClientHandle, typeof(Host), "clients");
 
     [Fact]
-    public void Job11_HostSendsEveryConnectionTheRequestWithItsExtrasAndStarts()
+    public void Job11_HostSendsEveryConnectionTheRequestWithItsExtrasAndStartsTheRound()
     {
         var bytes = HostStarts(6);
 
         Assert.Equal(105 + 2 + 3 * 14, bytes.Length);
         var sp = Decode(bytes);
-        Assert.Equal((7, Program.User, 1000UL, 1001UL, 1002UL), (sp.nrOfPlayers, sp.p1_id, sp.p2_id, sp.p3_id, sp.p4_id));
-        Assert.Equal((2, 2, 2, 4), (sp.p4_color, sp.p4_team, sp.p4_ability1, sp.p4_ability3));
+        Assert.Equal((7, 3, Program.User, 1000UL, 1001UL, 1002UL), (sp.nrOfPlayers, sp.nrOfAbilites, sp.p1_id, sp.p2_id, sp.p3_id, sp.p4_id));
+        Assert.Equal((3, 3, 4, 1), (sp.p4_color, sp.p4_team, sp.p4_ability1, sp.p4_ability3));
         var extras = Bwf.DecodeExtras(bytes[105..]);
         Assert.Equal(new[] { 5, 6, 7 }, extras.Select(e => e.Slot));
-        Assert.All(extras, e => Assert.Equal((1000UL + (ulong)e.Slot - 2, e.Slot - 2, e.Slot - 2, e.Slot - 2, e.Slot),
+        Assert.All(extras, e => Assert.Equal((998UL + (ulong)e.Slot, e.Slot - 1, e.Slot - 1, 1 + (e.Slot - 1) % 5, 1 + (e.Slot + 1) % 5),
             (e.SteamId, e.Color, e.Team, e.Ab1, e.Ab3)));
         Assert.Equal(7, Roster.Count);
         Assert.Equal("AbilitySelect", SceneManager.GetActiveScene().name);
+
+        Roster[0].Abilities = Sm.abilityIcons.sprites.Skip(2).Take(3).Select(s => s.associatedGameObject).ToList();
+        Sm.HostNextLevel();
+        Assert.Equal("Level0", SceneManager.GetActiveScene().name);
+        Assert.Equal(new[] { 2, 3, 4, 2, 3, 4, 3, 4, 5, 4, 5, 1, 5, 1, 2, 1, 2, 3, 2, 3, 4 }, Roster.SelectMany(p => p.Abilities.Select(a => Sm.abilityIcons.IndexOf(a.name))));
+        Assert.All(Roster.Skip(4), p => Assert.Equal((998UL + (ulong)p.Id, p.Id - 1, p.Id - 1), (p.steamId, p.Color, p.Team)));
     }
 
     [Fact]
@@ -61,8 +68,14 @@ public class NetworkTests : PluginTest
         Message(Program.User, bytes);
         Assert.Equal(new[] { 5, 6, 7 }, Bwf.Extras.Keys.OrderBy(k => k));
         Assert.Equal(1005UL, Bwf.Extras[7].SteamId);
-        Assert.Equal(7, Roster.Count);
+        Assert.Equal(6, Assert.Single(Roster, p => p.IsLocalPlayer).Id);
         Assert.Equal(bytes[..105], Sm.networkClient.EncodedStartRequest);
+
+        Sm.connectedPlayers[4] = Conn(Program.User);
+        Message(Program.User, bytes);
+        Assert.Equal("Level0", SceneManager.GetActiveScene().name);
+        Assert.Equal(7, Roster.Count);
+        Assert.Equal(6, Assert.Single(Roster, p => p.IsLocalPlayer).Id);
     }
 
     [Fact]

@@ -56,7 +56,8 @@ public abstract class PluginTest
 
     protected static SteamConnection Conn(ulong id, byte seed = 0) => new SteamConnection
     {
-        id = id, lobby_color = seed, lobby_team = seed, lobby_ability1 = seed, lobby_ability2 = (byte)(seed + 1), lobby_ability3 = (byte)(seed + 2)
+        id = id, lobby_color = seed, lobby_team = seed,
+        lobby_ability1 = (byte)(1 + seed % 5), lobby_ability2 = (byte)(1 + (seed + 1) % 5), lobby_ability3 = (byte)(1 + (seed + 2) % 5)
     };
 
     protected static void Message(ulong from, byte[] bytes)
