@@ -109,16 +109,16 @@ public class Plugin : BaseUnityPlugin
         {
             if (tc.teamColors == null || tc.teamColors.Length >= Bwf.MaxPlayers) continue;
             var n = tc.teamColors.Length;
-            // Example with 4 entries and a cap of 8: slots 4–7 copy entries 0–3, rotated by 0–3
+            // Example with 4 entries and a cap of 8: slots 4–7 copy entries 0–3, rotated by 4–7
             // hue steps. Their team is set to their own index.
             var arr = new TeamColor[Bwf.MaxPlayers];
             for (var i = 0; i < Bwf.MaxPlayers; i++) {
                 arr[i] = tc.teamColors[i % n];
                 if (i >= n) {
                     var tcInfo = arr[i];
-                    tcInfo.fill = ShiftHue(tcInfo.fill, i - n);
-                    tcInfo.border = ShiftHue(tcInfo.border, i - n);
-                    tcInfo.saturated = ShiftHue(tcInfo.saturated, i - n);
+                    tcInfo.fill = ShiftHue(tcInfo.fill, i);
+                    tcInfo.border = ShiftHue(tcInfo.border, i);
+                    tcInfo.saturated = ShiftHue(tcInfo.saturated, i);
                     tcInfo.team = i;
                     arr[i] = tcInfo;
                 }
@@ -138,8 +138,8 @@ public class Plugin : BaseUnityPlugin
                     // Materials are cloned before shifting, so the original entries keep their
                     // colours.
                     e.colorIndex = i;
-                    if (e.uiMaterial != null) e.uiMaterial = ShiftMaterialHue(e.uiMaterial, i - n);
-                    if (e.playerMaterial != null) e.playerMaterial = ShiftMaterialHue(e.playerMaterial, i - n);
+                    if (e.uiMaterial != null) e.uiMaterial = ShiftMaterialHue(e.uiMaterial, i);
+                    if (e.playerMaterial != null) e.playerMaterial = ShiftMaterialHue(e.playerMaterial, i);
                 }
                 arr[i] = e;
             }
@@ -156,7 +156,7 @@ public class Plugin : BaseUnityPlugin
             {
                 var src = cp.colors[i % n];
                 // A null material in the source stays null in the copy.
-                list.Add(src != null ? ShiftMaterialHue(src, i - n) : null);
+                list.Add(src != null ? ShiftMaterialHue(src, i) : null);
             }
             cp.colors = list;
             Bwf.Info($"ColorPool '{cp.name}' expanded {n} -> {list.Count}");

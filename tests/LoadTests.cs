@@ -65,10 +65,13 @@ public class LoadTests : PluginTest
         Assert.Equal(8, teams.teamColors.Length);
         Assert.Equal(5, teams.teamColors[5].team);
         Assert.Equal(5, colors.playerColors[5].colorIndex);
-        Assert.Equal("slime_bwf4", colors.playerColors[5].playerMaterial.name);
-        Assert.Equal("slime_bwf6", pool.colors[7].name);
+        Assert.Equal("slime_bwf5", colors.playerColors[5].playerMaterial.name);
+        Assert.Equal("slime_bwf7", pool.colors[7].name);
         Assert.Equal(red, material.color);
-        Assert.NotEqual(red, teams.teamColors[5].fill);
+        Assert.NotEqual(red, teams.teamColors[1].fill);
+        Bwf.MaxPlayersConfig.Value = 16;
+        SceneManager.LoadScene("Level1", 7);
+        Assert.Equal(16, teams.teamColors.Select(t => t.fill).Distinct().Count());
         foreach (var asset in new Object[] { teams, colors, pool }) Object.Destroy(asset);
     }
 
@@ -85,7 +88,7 @@ public class LoadTests : PluginTest
         Assert.Equal(grey, teams.teamColors[4].fill);
         Color.RGBToHSV(blue, out var hue, out _, out _);
         Color.RGBToHSV(teams.teamColors[5].fill, out var turned, out _, out _);
-        Assert.Equal((hue + 0.618f * 3) % 1f, turned, 3);
+        Assert.Equal((hue + 0.618f * 5) % 1f, turned, 3);
         Assert.Same(full, already.teamColors);
         Assert.DoesNotContain("entries", log);
         Object.Destroy(teams);
