@@ -17,7 +17,7 @@ public static class NetworkingPatches
     /// The limit is the 105-byte vanilla start request plus at most 170 bytes of extras record.
     /// Anything larger is left to the original handler.
     /// </summary>
-    private static int ExtendedPacketSizeLimit => 105 + 170;
+    private static int ExtendedPacketSizeLimit => Bwf.VanillaPacketSize + 170;
 
     /// <summary>
     /// Connections from index 3 onward become extension slots numbered from 5. For example, with 6
@@ -47,9 +47,9 @@ public static class NetworkingPatches
     {
         // A null record means there are no extras, so the packet stays the plain 105-byte request.
         var record = Bwf.EncodeExtrasPacket(new List<Bwf.ExtraPlayer>(Bwf.Extras.Values));
-        var bytes = new byte[105 + (record != null ? record.Length : 0)];
+        var bytes = new byte[Bwf.VanillaPacketSize + (record != null ? record.Length : 0)];
         NetworkTools.EncodeStartRequest(ref bytes, SteamManager.startParameters);
-        if (record != null) record.CopyTo(bytes, 105);
+        if (record != null) record.CopyTo(bytes, Bwf.VanillaPacketSize);
         // The same array is stored in SteamManager's private startRequestBuffer and also returned
         // to the caller.
         Bwf.F(typeof(SteamManager), "startRequestBuffer").SetValue(sm, bytes);
@@ -123,16 +123,16 @@ public static class NetworkingPatches
             if (size == 6) return RouteExtraSlotAck(data, identity);
             // A plain vanilla start request clears the mod's match state and is then handled by
             // the game as usual.
-            if (size == 105) {
+            if (size == Bwf.VanillaPacketSize) {
                 Bwf.ResetMatchState();
                 return true;
             }
-            if (size < 105 || size > ExtendedPacketSizeLimit) return true;
+            if (size < Bwf.VanillaPacketSize || size > ExtendedPacketSizeLimit) return true;
 
             Marshal.Copy(data, buf, 0, size);
-            // The extended record must begin with marker byte 170 at offset 105. Because this
+            // The extended record must begin with the marker byte at offset 105. Because this
             // check runs only after the size test, size is at least 106 here.
-            if (buf[105] != 170) return true;
+            if (buf[Bwf.VanillaPacketSize] != Bwf.Marker) return true;
 
             var sm = SteamManager.instance;
             // An extended start request from anyone but the lobby owner is dropped, not passed to
@@ -146,8 +146,8 @@ public static class NetworkingPatches
             Bwf.ResetExtras();
             Bwf.FakeTestMode = false;
 
-            var record = new byte[size - 105];
-            Array.Copy(buf, 105, record, 0, record.Length);
+            var record = new byte[size - Bwf.VanillaPacketSize];
+            Array.Copy(buf, Bwf.VanillaPacketSize, record, 0, record.Length);
             foreach (var extra in Bwf.DecodeExtras(record))
                 Bwf.Extras[extra.Slot] = extra;
 
@@ -156,7 +156,7 @@ public static class NetworkingPatches
             // starts from the menus or mid-session.
             sm.EncodeCurrentStartParameters_forReplay(ref sm.networkClient.EncodedStartRequest, sp, false);
             if (GameSession.inMenus)
-                CharacterSelectHandler_online.ForceStartGame((PlayerColors)null);
+                CharacterSelectHandler_online.ForceStartGame(null);
             else
                 SteamManager.ForceLoadNextLevel();
             return false;
@@ -244,7 +244,7 @@ public static class NetworkingPatches
             Bwf.Info($"sent start request: {sp.nrOfPlayers} players, {packet.Length} bytes");
             if (self != null) ApplyRemoteAbilitiesOnHost(sp, self);
             if (GameSession.inMenus)
-                CharacterSelectHandler_online.ForceStartGame((PlayerColors)null);
+                CharacterSelectHandler_online.ForceStartGame(null);
             else
                 SteamManager.ForceLoadNextLevel();
             return false;
