@@ -13,9 +13,8 @@ public static class FakeSafeLoadPatches
         if (Bwf.Extras.Count == 0) return;
         SteamManager sm = SteamManager.instance;
         StartRequestPacket srp = SteamManager.startParameters;
-        var ability = Bwf.M(typeof(SteamManager), "ChangePlayerAbilites");
-        var existing = PlayerHandler.Get().PlayerList();
-        foreach (Player pl in existing)
+        var changeAbilities = Bwf.M(typeof(SteamManager), "ChangePlayerAbilites");
+        foreach (Player pl in PlayerHandler.Get().PlayerList())
         {
             // Outside test mode, slots 1-4 get their abilities from the start packet. In test
             // mode, every slot found in Extras is applied here.
@@ -23,7 +22,7 @@ public static class FakeSafeLoadPatches
             if (!Bwf.Extras.TryGetValue(pl.Id, out Bwf.ExtraPlayer e)) continue;
             // An extra whose first ability is 0 is skipped and keeps its current abilities.
             if (e.Ab1 == 0) continue;
-            ability.Invoke(null, new object[] { pl, (byte)e.Ab1, (byte)e.Ab2, (byte)e.Ab3, (int)srp.nrOfAbilites, sm.abilityIcons });
+            changeAbilities.Invoke(null, new object[] { pl, (byte)e.Ab1, (byte)e.Ab2, (byte)e.Ab3, (int)srp.nrOfAbilites, sm.abilityIcons });
         }
     }
 
@@ -68,7 +67,7 @@ public static class FakeSafeLoadPatches
             // The local player and registered extras are never dropped.
             if (players[i].IsLocalPlayer || Bwf.Extras.ContainsKey(players[i].Id)) continue;
             bool connected = false;
-            foreach (var conn in sm.connectedPlayers) connected |= conn.id.Value == (ulong)players[i].steamId;
+            foreach (var conn in sm.connectedPlayers) connected |= conn.id.Value == players[i].steamId;
             if (!connected)
             {
                 players.RemoveAt(i);

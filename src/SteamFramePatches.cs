@@ -76,13 +76,12 @@ public static class SteamFramePatches
         {
             var f = 8f / total;
             var first = Rect(frame.SelfSquare).anchoredPosition;
-            var step = sqStep;
             frame.SelfSquare.transform.localScale = frame.SelfSquare.transform.localScale * f;
             for (var i = 0; i < frame.squares.Count; i++)
             {
                 var r = Rect(frame.squares[i]);
                 r.localScale = r.localScale * f;
-                r.anchoredPosition = first + step * (f * (i + 1));
+                r.anchoredPosition = first + sqStep * (f * (i + 1));
                 var c = Rect(circles[i]);
                 c.localScale = c.localScale * f;
                 c.anchoredPosition = r.anchoredPosition;
