@@ -106,18 +106,18 @@ namespace BoplWithFriends
             }
 
             // A tick is ready only once every client and the local side have it. Example: clients
-            // at 10 and 12, 11 sent locally, 8 already placed -> num 10, num2 2 new quads.
-            uint num = uint.MaxValue;
+            // at 10 and 12, 11 sent locally, 8 already placed -> 10 ticks available, 2 new quads.
+            uint ticksAvailable = uint.MaxValue;
             for (int i = 0; i < clients.Count; i++)
             {
-                if (clients[i].InputPacketsReceived < num) num = clients[i].InputPacketsReceived;
+                if (clients[i].InputPacketsReceived < ticksAvailable) ticksAvailable = clients[i].InputPacketsReceived;
             }
-            if (inputPacketsSent < num) num = inputPacketsSent;
+            if (inputPacketsSent < ticksAvailable) ticksAvailable = inputPacketsSent;
 
-            int num2 = (int)num - UpdatesPlacedInDelayBuffer;
+            int newQuads = (int)ticksAvailable - UpdatesPlacedInDelayBuffer;
 
             int maxExtra = MaxExtraSlot();
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < newQuads; i++)
             {
                 InputPacketQuad input = default(InputPacketQuad);
                 // Side-channel for players beyond the original 4, captured per tick.

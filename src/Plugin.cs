@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
@@ -13,14 +12,11 @@ namespace BoplWithFriends;
 [BepInPlugin("com.garnemex.boplwithfriends", "BoplWithFriends", "0.3.1")]
 public class Plugin : BaseUnityPlugin
 {
-    private static ManualLogSource _log;
-
     private static bool palettesLogged;
 
     private void Awake()
     {
         // Logging is set up before any patch runs, because the patches log through Bwf.
-        _log = Logger;
         Bwf.Log = Logger;
 
         // BepInEx keeps the bound value within 2–16.
