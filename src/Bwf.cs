@@ -127,7 +127,7 @@ public static class Bwf
     /// <summary>
     /// Includes Static, so the Type-only Get/Set overloads can reach static fields.
     /// </summary>
-    private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
+    private const BindingFlags AnyMember = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
 
     public static FieldInfo F(Type t, string name)
     {
@@ -136,7 +136,7 @@ public static class Bwf
         {
             // A missing member throws on first use. Failed lookups are not cached, so they throw
             // again on every call.
-            fi = t.GetField(name, AnyInstance) ?? throw new MissingFieldException(t.Name, name);
+            fi = t.GetField(name, AnyMember) ?? throw new MissingFieldException(t.Name, name);
             fieldCache[key] = fi;
         }
         return fi;
@@ -152,7 +152,7 @@ public static class Bwf
         if (!methodCache.TryGetValue(key, out MethodInfo mi))
         {
             // Looks up by name alone, so this only suits methods without overloads.
-            mi = t.GetMethod(name, AnyInstance) ?? throw new MissingMethodException(t.Name, name);
+            mi = t.GetMethod(name, AnyMember) ?? throw new MissingMethodException(t.Name, name);
             methodCache[key] = mi;
         }
         return mi;

@@ -199,8 +199,8 @@ namespace BoplWithFriends
             return false;
         }
 
-        private static void PersistState(Host __instance, bool allClientsSynced)
-            => Bwf.Set(__instance, typeof(Host), "allClientsSynced", allClientsSynced);
+        private static void PersistState(Host host, bool allClientsSynced)
+            => Bwf.Set(host, typeof(Host), "allClientsSynced", allClientsSynced);
     }
 
     // Before each simulation tick, applies the side-buffer entry queued by the host-side patch to every player
